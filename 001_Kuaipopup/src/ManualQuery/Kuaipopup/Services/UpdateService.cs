@@ -35,7 +35,7 @@ public class UpdateService
         !File.Exists(Path.Combine(_store.BaseDir, "Kuaipopup.dll"));
 
     /// 拉取更新清单，不抛异常，返回中文错误
-    public async Task<ManifestResult> GetManifestAsync(string? url, CancellationToken ct)
+    public async Task<ManifestResult> GetManifestAsync(string? url, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(url))
             return ManifestResult.EmptyLink();
@@ -96,7 +96,7 @@ public class UpdateService
 
     /// 下载并校验更新包，返回 (ok, msg)。多文件版下载 zip 整包覆盖替换；
     /// 单文件版下载 exe 直接覆盖自身 exe（避免依赖 7-Zip/PowerShell 解压 IL 压缩包）。
-    public async Task<(bool Ok, string Msg)> ApplyAsync(UpdateManifest m, IProgress<DownloadProgress>? progress, CancellationToken ct)
+    public async Task<(bool Ok, string Msg)> ApplyAsync(UpdateManifest m, IProgress<DownloadProgress>? progress, CancellationToken ct = default)
     {
         bool single = IsSingleFile;
         string downloadUrl = single ? m.SingleUrl : m.Url;

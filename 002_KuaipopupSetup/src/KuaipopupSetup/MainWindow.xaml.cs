@@ -100,7 +100,7 @@ public partial class MainWindow : Window
 
             SetProgress(35, "正在解压程序文件…");
             Directory.CreateDirectory(baseDir);
-            ZipFile.ExtractToDirectory(zipPath, baseDir, overwrite: true);
+            ZipFile.ExtractToDirectory(zipPath, baseDir, overwriteFiles: true);
             try { File.Delete(zipPath); } catch { }
 
             SetProgress(62, "正在配置卸载信息…");

@@ -18,7 +18,7 @@ public class ConfigStore
     public Settings Settings { get; }
 
     /// 当前程序版本，三段式（如 1.2.0）
-    public string Version => typeof(ConfigStore).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+    public string Version => typeof(ConfigStore).Assembly.GetName().Version!.ToString(3);
 
     public ConfigStore(string? baseDir = null)
     {

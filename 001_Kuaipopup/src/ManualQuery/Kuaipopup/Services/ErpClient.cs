@@ -26,7 +26,7 @@ public class ErpClient
     {
         var kw = number.Trim();
         var first = kw.Contains('-') ? "tid"
-            : _settings().LogisticsPrefixes.Any(p => p.Length > 0 && kw.StartsWith(p, StringComparison.OrdinalIgnoreCase)) ? "outSid"
+            : _settings().LogisticsPrefixes.Any(p => kw.StartsWith(p, StringComparison.OrdinalIgnoreCase)) ? "outSid"
             : "sid";
         foreach (var field in Fields.OrderBy(f => f != first))
         {

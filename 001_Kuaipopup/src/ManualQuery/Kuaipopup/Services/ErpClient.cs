@@ -98,11 +98,11 @@ public class ErpClient
     private static OrderInfo ToOrder(JsonElement el)
     {
         var o = new OrderInfo();
+        if (el.ValueKind != JsonValueKind.Object) return o;
         foreach (var f in typeof(OrderInfo).GetFields())
         {
             var key = char.ToLowerInvariant(f.Name[0]) + f.Name[1..];
-            if (el.ValueKind == JsonValueKind.Object && el.TryGetProperty(key, out var v) &&
-                v.ValueKind is JsonValueKind.String or JsonValueKind.Number)
+            if (el.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.String or JsonValueKind.Number)
                 f.SetValue(o, v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText());
         }
         return o;

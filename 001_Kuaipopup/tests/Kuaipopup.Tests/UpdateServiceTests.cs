@@ -16,6 +16,17 @@ public class UpdateServiceTests : IDisposable
     private readonly string _url = $"http://127.0.0.1:{ErpClientTests.FreePort()}/";
     private readonly UpdateService _updater;
 
+    /// 程序用 cmd.exe 启动更新脚本；Windows 以外在 PATH 最前放一个直接退出的 cmd.exe 代替
+    static UpdateServiceTests()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var bin = Directory.CreateTempSubdirectory("kp_cmd_").FullName;
+        var cmd = Path.Combine(bin, "cmd.exe");
+        File.WriteAllText(cmd, "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(cmd, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     public UpdateServiceTests()
     {
         _server.Prefixes.Add(_url);

@@ -234,7 +234,6 @@ public class UpdateService
         sb.AppendLine("endlocal");
         var bat = Path.Combine(_store.BaseDir, "_do_update.bat");
         File.WriteAllText(bat, sb.ToString(), new UTF8Encoding(false));
-        if (!OperatingSystem.IsWindows()) return; // 脚本只在 Windows 上运行
         Process.Start(new ProcessStartInfo
         {
             FileName = "cmd.exe",
@@ -270,7 +269,6 @@ public class UpdateService
         sb.AppendLine("endlocal");
         var bat = Path.Combine(_store.BaseDir, "_do_update.bat");
         File.WriteAllText(bat, sb.ToString(), new UTF8Encoding(false));
-        if (!OperatingSystem.IsWindows()) return; // 脚本只在 Windows 上运行
         Process.Start(new ProcessStartInfo
         {
             FileName = "cmd.exe",

@@ -119,12 +119,14 @@ public class UpdateServiceTests : IDisposable
         Assert.Equal((false, msg), await _updater.ApplyAsync(m, null));
     }
 
-    [Fact]
-    public async Task PackageWithWrongMd5IsRefused()
+    [Theory]
+    [InlineData("0123456789abcdef0123456789abcdef", "安装包 MD5 校验失败，已中止")]
+    [InlineData("", "更新清单缺少 MD5 校验值，已中止")]
+    public async Task PackageWithWrongOrMissingMd5IsRefused(string md5, string msg)
     {
         File.WriteAllText(Path.Combine(_dir, "Kuaipopup.dll"), "");
-        var m = new UpdateManifest { Version = "1.3.0", Url = Serve("p.zip", Zip()), Md5 = "0123456789abcdef0123456789abcdef" };
-        Assert.Equal((false, "安装包 MD5 校验失败，已中止"), await _updater.ApplyAsync(m, null));
+        var m = new UpdateManifest { Version = "1.3.0", Url = Serve("p.zip", Zip()), Md5 = md5 };
+        Assert.Equal((false, msg), await _updater.ApplyAsync(m, null));
         Assert.False(File.Exists(Path.Combine(_dir, "_do_update.bat")));
     }
 

@@ -103,6 +103,8 @@ public class UpdateService
         string expectMd5 = single ? m.SingleMd5 : m.Md5;
         if (string.IsNullOrWhiteSpace(downloadUrl))
             return (false, single ? "更新清单未提供 single_url，单文件版无法更新" : "更新清单缺少下载地址 url");
+        if (string.IsNullOrWhiteSpace(expectMd5))
+            return (false, "更新清单缺少 MD5 校验值，已中止");
 
         var tmpDir = Path.Combine(_store.BaseDir, "_update_tmp");
         var pkgPath = Path.Combine(_store.BaseDir, single ? "_update_new.exe" : "_update_pkg.zip");

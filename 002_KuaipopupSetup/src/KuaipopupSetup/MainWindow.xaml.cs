@@ -219,7 +219,7 @@ public partial class MainWindow : Window
     private void DoUninstall()
     {
         var installTop = Path.GetDirectoryName(Environment.ProcessPath);
-        if (string.IsNullOrEmpty(installTop) || !Directory.Exists(installTop))
+        if (string.IsNullOrEmpty(installTop) || !Directory.Exists(installTop) || Path.GetFileName(installTop) != AppFolderName)
         {
             MessageBox.Show("无法确定安装位置，请手动删除。");
             Close();
@@ -231,6 +231,7 @@ public partial class MainWindow : Window
         var lines = new[]
         {
             "@echo off",
+            "chcp 65001 >nul",
             ":wait",
             $"tasklist /fi \"pid eq {pid}\" | find \"{pid}\" >nul 2>&1",
             "if not errorlevel 1 (",
@@ -244,7 +245,7 @@ public partial class MainWindow : Window
             @"reg delete ""HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\Kuaipopup"" /f >nul 2>&1",
             "del \"%~f0\"",
         };
-        File.WriteAllText(batPath, string.Join("\r\n", lines), Encoding.ASCII);
+        File.WriteAllText(batPath, string.Join("\r\n", lines), new UTF8Encoding(false));
 
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{batPath}\"")
         {

@@ -72,7 +72,7 @@ namespace Kuaipopup
                 return;
             }
 
-            // --test-dialog <title>  渲染高级对齐弹窗并退出（视觉自检）
+            // --test-dialog <path>  渲染高级对齐弹窗并退出（视觉自检）
             if (testDialog != null)
             {
                 MessageDialog.Shot(testDialog, dialogKind);

@@ -238,7 +238,7 @@ public partial class MainWindow : Window
             "  timeout /t 1 /nobreak >nul",
             "  goto wait",
             ")",
-            "taskkill /f /im Kuaipopup.exe >nul 2>&1",
+            $"taskkill /f /im {AppExeName} >nul 2>&1",
             $"rmdir /s /q \"{installTop}\"",
             $"del \"%USERPROFILE%\\Desktop\\{LnkName}\" >nul 2>&1",
             $"del \"%APPDATA%\\Microsoft\\Windows\\Start Menu\\Programs\\{LnkName}\" >nul 2>&1",

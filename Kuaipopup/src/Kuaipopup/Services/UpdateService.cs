@@ -82,9 +82,9 @@ public class UpdateService
 
             if (string.IsNullOrWhiteSpace(root.TryGetProperty("version", out var vEl) ? vEl.GetString() : ""))
                 return ManifestResult.Bad("更新链接错误，请检查");
-            var url0 = root.TryGetProperty("url", out var uEl) ? uEl.GetString() ?? "" : "";
+            var packageUrl = root.TryGetProperty("url", out var uEl) ? uEl.GetString() ?? "" : "";
             var singleUrl = root.TryGetProperty("single_url", out var suEl) ? suEl.GetString() ?? "" : "";
-            if (string.IsNullOrWhiteSpace(url0) && string.IsNullOrWhiteSpace(singleUrl))
+            if (string.IsNullOrWhiteSpace(packageUrl) && string.IsNullOrWhiteSpace(singleUrl))
                 return ManifestResult.Bad("更新链接错误，请检查");
         }
 

@@ -31,8 +31,8 @@ public partial class MessageDialog : Window
             d.BodyText.Inlines.Add(new Run(" 版块下的 "));
             d.BodyText.Inlines.Add(new Run("「重新登录快麦」") { Foreground = blue, FontWeight = FontWeights.Bold });
             d.BodyText.Inlines.Add(new Run(" 完成登录；之后复制单号即可自动显示店铺信息。"));
-            var okw = d.AddButton("我知道了，去登录", primary: true);
-            okw.Click += (_, _) => { d.DialogResult = true; };
+            var ok = d.AddButton("我知道了，去登录", primary: true);
+            ok.Click += (_, _) => { d.DialogResult = true; };
         }
         else
         {
@@ -42,16 +42,16 @@ public partial class MessageDialog : Window
         }
         if (kind == "confirm")
         {
-            var ok2 = d.AddButton("立即更新", primary: true);
-            ok2.Click += (_, _) => { d.DialogResult = true; };
-            var cancel2 = d.AddButton("下次再说", primary: false);
-            cancel2.Margin = new Thickness(10, 0, 0, 0);
-            cancel2.Click += (_, _) => { d.DialogResult = false; };
+            var ok = d.AddButton("立即更新", primary: true);
+            ok.Click += (_, _) => { d.DialogResult = true; };
+            var cancel = d.AddButton("下次再说", primary: false);
+            cancel.Margin = new Thickness(10, 0, 0, 0);
+            cancel.Click += (_, _) => { d.DialogResult = false; };
         }
         else if (kind != "welcome")
         {
-            var ok3 = d.AddButton("我知道了", primary: true);
-            ok3.Click += (_, _) => { d.DialogResult = true; };
+            var ok = d.AddButton("我知道了", primary: true);
+            ok.Click += (_, _) => { d.DialogResult = true; };
         }
         d.Show();
 

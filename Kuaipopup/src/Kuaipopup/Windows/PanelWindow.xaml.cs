@@ -43,8 +43,7 @@ public partial class PanelWindow : Window
                 {
                     int w = (int)ActualWidth, h = (int)ActualHeight;
                     var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                    var root = (System.Windows.Media.Visual)System.Windows.Media.VisualTreeHelper.GetChild(this, 0);
-                    rtb.Render(root);
+                    rtb.Render((System.Windows.Media.Visual)System.Windows.Media.VisualTreeHelper.GetChild(this, 0));
                     var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
                     enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
                     using var fs = System.IO.File.Create(App.ShotPath!);
